@@ -65,12 +65,12 @@ namespace CameraBasedAutoWalk
                         && code[i + 5].IsLdarg(9) && code[i + 6].opcode == OpCodes.Or)
                         expressionStart = expressionStart < 0 ? i
                             : throw new InvalidOperationException("Ambiguous auto-walk cancellation expression.");
-                expressionStart = expressionStart < 0 ? throw new MissingMethodException("Auto-walk cancellation expression not found.") : expressionStart;
+                if (expressionStart < 0) throw new MissingMethodException("Auto-walk cancellation expression not found.");
                 for (int i = expressionStart; i + 2 < code.Count; i++)
                     if (code[i].opcode == OpCodes.Ldarg_0 && code[i + 1].opcode == OpCodes.Ldc_I4_0
                         && code[i + 2].StoresField(AccessTools.Field(typeof(Player), "m_autoRun")))
                     { assignment = i; break; }
-                assignment = assignment < 0 ? throw new MissingMethodException("Auto-walk cancellation assignment not found.") : assignment;
+                if (assignment < 0) throw new MissingMethodException("Auto-walk cancellation assignment not found.");
                 int patches = 0;
                 var method = AccessTools.Method(typeof(AutoWalkDirection), nameof(ShouldCancelForAttack));
                 for (int i = assignment - 1; i >= expressionStart; i--)

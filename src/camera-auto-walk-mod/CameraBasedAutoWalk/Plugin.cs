@@ -89,9 +89,9 @@ namespace CameraBasedAutoWalk
             private static void Postfix(Player __instance, bool ___m_autoRun, Vector3 ___m_lookDir, ref Vector3 ___m_moveDir)
             {
                 if (!cameraSteering.Value || !___m_autoRun || !CanSteer(__instance)) return;
-                var d = ___m_lookDir;
-                d.y = 0f;
-                if (d.sqrMagnitude > .0001f) ___m_moveDir = d.normalized;
+                var direction = ___m_lookDir;
+                direction.y = 0f;
+                if (direction.sqrMagnitude > .0001f) ___m_moveDir = direction.normalized;
             }
         }
 
